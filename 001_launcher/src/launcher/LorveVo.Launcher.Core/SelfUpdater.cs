@@ -37,7 +37,7 @@ public static class SelfUpdater
       ArgumentNullException.ThrowIfNull(offered);
 
       string downloaded = runningExe + ".ps-new";
-      await downloader.DownloadAsync(new Uri(offered.Url), 0, offered.Sha256, downloaded, progress, ct).ConfigureAwait(false);
+      await downloader.DownloadAsync([offered.Url], 0, offered.Sha256, downloaded, progress, ct).ConfigureAwait(false);
 
       string old = runningExe + ".ps-old";
       File.Move(runningExe, old, true);
