@@ -124,7 +124,7 @@ public partial class MainWindow : Window
                     MainButton.Content = Loc.T("Play");
                 }
                 break;
-            case UpdateKind.Patch:
+            case UpdateKind.Patches:
                 SetIdle(Loc.T("NeedsUpdate", Loc.Size(_plan.DownloadSize)));
                 MainButton.Content = Loc.T("Update");
                 break;
@@ -345,8 +345,8 @@ public partial class MainWindow : Window
 
         var reason = Diagnostics.HintFor(code, fault) switch
         {
-            StartHint.Dep => Loc.T("GameClosedDep"),
-            StartHint.File => Loc.T("GameClosedFile"),
+            StartHint.DepOrAntivirus => Loc.T("GameClosedDep"),
+            StartHint.MissingFile => Loc.T("GameClosedFile"),
             _ => Loc.T("GameClosedGeneral"),
         };
 
@@ -413,7 +413,7 @@ public partial class MainWindow : Window
             // Damaged files are repaired by installing the full client again,
             // sized from the manifest that is already known.
             SetBusy(true, Loc.T("RepairNeeded", damaged.Count));
-            var plan = new UpdatePlan(UpdateKind.Install, [], default, _manifest.Full.Size);
+            var plan = new UpdatePlan(UpdateKind.FullClient, [], default, _manifest.Full.Size);
             await UpdateAsync(plan);
         }
         catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)
@@ -486,7 +486,7 @@ public partial class MainWindow : Window
                 var percent = status.Total > 0 ? (int)(status.Received * 100 / status.Total) : 0;
                 ShowPercent(Loc.T("Downloading", status.Current, status.Count, Loc.Size(status.Received), Loc.Size(status.Total)), percent);
                 break;
-            case UpdateStep.Assembling:
+            case UpdateStep.Installing:
                 if (status.Total > 0)
                 {
                     ShowPercent(Loc.T("InstallingPercent", status.Received), (int)status.Received);
@@ -496,7 +496,7 @@ public partial class MainWindow : Window
                     ShowPercent(Loc.T("Installing"), null);
                 }
                 break;
-            case UpdateStep.Applying:
+            case UpdateStep.Patching:
                 // Patches report no percentage, just a count.
                 ShowPercent(Loc.T("Patching", status.Current, status.Count), null);
                 break;
