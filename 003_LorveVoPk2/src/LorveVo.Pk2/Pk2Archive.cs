@@ -91,7 +91,7 @@ public sealed class Pk2Archive : IDisposable
             ?? throw new FileNotFoundException($"\"{path}\" isn't in the archive.", path);
 
         byte[] data = new byte[BinaryPrimitives.ReadUInt32LittleEndian(entry.AsSpan(SizeOffset))];
-        _file.Position = BinaryPrimitives.ReadInt64LittleEndian(entry.AsSpan(PositionOffset));
+        _file.Position = Position(entry);
         _file.ReadExactly(data);
         return data;
     }
@@ -106,15 +106,7 @@ public sealed class Pk2Archive : IDisposable
         CheckWritable();
 
         string[] parts = Split(path);
-        long folder = RootBlock;
-        foreach (string name in parts[..^1])
-        {
-            folder = Find(folder, name, Pk2EntryType.Folder) is { } found
-                ? Position(found.Entry)
-                : MakeFolder(folder, name);
-        }
-
-        long now = DateTime.UtcNow.ToFileTimeUtc();
+        long folder = FolderOf(parts, make: true)!.Value;
         if (Find(folder, parts[^1], Pk2EntryType.File) is ({ } at, { } entry))
         {
             long position = data.Length <= BinaryPrimitives.ReadUInt32LittleEndian(entry.AsSpan(SizeOffset))
@@ -123,7 +115,7 @@ public sealed class Pk2Archive : IDisposable
             WriteAt(position, data);
             BinaryPrimitives.WriteInt64LittleEndian(entry.AsSpan(PositionOffset), position);
             BinaryPrimitives.WriteUInt32LittleEndian(entry.AsSpan(SizeOffset), (uint)data.Length);
-            BinaryPrimitives.WriteInt64LittleEndian(entry.AsSpan(ModifyTimeOffset), now);
+            BinaryPrimitives.WriteInt64LittleEndian(entry.AsSpan(ModifyTimeOffset), DateTime.UtcNow.ToFileTimeUtc());
             WriteEntry(at, entry);
             return;
         }
@@ -168,17 +160,30 @@ public sealed class Pk2Archive : IDisposable
     private (long At, byte[] Entry)? FindFile(string path)
     {
         string[] parts = Split(path);
+        return FolderOf(parts, make: false) is { } folder ? Find(folder, parts[^1], Pk2EntryType.File) : null;
+    }
+
+    /// <summary>The first block of the folder that holds the path's file; a missing folder is made, or is null.</summary>
+    private long? FolderOf(string[] parts, bool make)
+    {
         long folder = RootBlock;
         foreach (string name in parts[..^1])
         {
-            if (Find(folder, name, Pk2EntryType.Folder) is not { } found)
+            if (Find(folder, name, Pk2EntryType.Folder) is { } found)
+            {
+                folder = Position(found.Entry);
+            }
+            else if (make)
+            {
+                folder = MakeFolder(folder, name);
+            }
+            else
             {
                 return null;
             }
-            folder = Position(found.Entry);
         }
 
-        return Find(folder, parts[^1], Pk2EntryType.File);
+        return folder;
     }
 
     private (long At, byte[] Entry)? Find(long folder, string name, Pk2EntryType type)
