@@ -119,8 +119,10 @@ public sealed class UpdaterTests : IDisposable
         Assert.Equal(2, installed.Version);
         Assert.Equal(Make.Sha("v2"u8.ToArray()), installed.Files["readme.txt"]);
         Assert.Equal("v2", File.ReadAllText(_dir["client/readme.txt"]));
-        Assert.Equal([UpdateStep.Installing, UpdateStep.Patching, UpdateStep.Done],
-            seen.Reports.Select(s => s.Step).Where(s => s != UpdateStep.Downloading).Distinct());
+        // Download and unpack percentages are posted through Progress and may still come in: read under the lock, in any order.
+        lock (seen.Reports)
+            Assert.Superset(new HashSet<UpdateStep> { UpdateStep.Installing, UpdateStep.Patching, UpdateStep.Done },
+                seen.Reports.Select(s => s.Step).ToHashSet());
         Assert.Empty(Directory.GetFiles(_dir["downloads"]));
     }
 
