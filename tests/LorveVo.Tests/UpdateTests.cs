@@ -191,6 +191,16 @@ public sealed class DownloaderTests : IDisposable
         Assert.False(File.Exists(_dir["f.part"]));
     }
 
+    [Fact]
+    public async Task ProgressIsReportedWhileDownloadingNotJustAtTheEnd()
+    {
+        var seen = new Seen<DownloadProgress>();
+        await new Downloader(new HttpClient(new FakeHttp(_ => FakeHttp.Ok(Data))))
+            .DownloadAsync(["http://t/f"], Data.Length, Make.Sha(Data), _dir["f"], seen);
+        Assert.True(seen.Reports.Count >= 2);
+        Assert.Equal(Data.Length, seen.Reports[^1].Received);
+    }
+
     [Theory]
     [InlineData(999, false)]
     [InlineData(1000, true)]

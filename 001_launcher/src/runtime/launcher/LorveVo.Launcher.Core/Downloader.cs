@@ -117,7 +117,8 @@ public sealed class Downloader
         await using var file = new FileStream(part, append ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None, BufferSize, useAsync: true);
         await using var body = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
 
-        var lastReport = Int64.MinValue;
+        // one interval back, so that the first chunk is reported at once
+        var lastReport = Environment.TickCount64 - ReportEveryMs;
         int added;
         while ((added = await body.ReadAsync(buffer, ct).ConfigureAwait(false)) > 0)
         {
