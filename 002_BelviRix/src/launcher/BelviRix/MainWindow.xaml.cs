@@ -398,10 +398,12 @@ public partial class MainWindow : Window
         SetBusy(true, Loc.T("Verifying", 0));
         try
         {
-            var damaged = await Task.Run(() => ClientInstall.FindDamagedAsync(App.Settings.ClientDir, installed, new Progress<int>(p =>
+            // Made here, on the UI thread, so that its reports come back to it.
+            var verifying = new Progress<int>(p =>
             {
                 ShowPercent(Loc.T("Verifying", p), p);
-            })));
+            });
+            var damaged = await Task.Run(() => ClientInstall.FindDamagedAsync(App.Settings.ClientDir, installed, verifying));
 
             if (damaged.Count == 0)
             {
