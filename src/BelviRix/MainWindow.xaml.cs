@@ -85,13 +85,13 @@ public partial class MainWindow : Window
                 await UpdateAsync(_plan);
             }
         }
-        catch (Core.ManifestException ex) when (ex.InnerException is not null)
+        catch (ManifestException ex) when (ex.InnerException is not null)
         {
             // It's the network or the server that failed, not the file.
             App.Log.Write("Update server not reachable", ex.InnerException);
             SetIdle(Loc.T("Offline"), error: true, retry: true);
         }
-        catch (Core.ManifestException ex)
+        catch (ManifestException ex)
         {
             App.Log.Write("Update list refused", ex);
             SetIdle(Loc.T("NotSigned"), error: true, retry: true);
@@ -162,7 +162,7 @@ public partial class MainWindow : Window
         // Check again at the last moment: the launcher may have been open
         // for hours.
         await CheckAsync();
-        if (_plan is { Kind: UpdateKind.UpToDate } manifest && _manifest is { Maintenance: false })
+        if (_plan is { Kind: UpdateKind.UpToDate } && _manifest is { Maintenance: false })
         {
             await PlayAsync(debug);
         }
@@ -250,10 +250,10 @@ public partial class MainWindow : Window
     {
         try
         {
-            var connected = await Task.Run(() => WindowsProbe.FactsAsync(App.Settings.ClientDir));
+            var facts = await Task.Run(() => WindowsProbe.FactsAsync(App.Settings.ClientDir));
             var temp = Path.GetTempPath();
-            var crashLog = Path.Combine(temp, "LorveVo-crash.log");
-            var report = Diagnostics.BuildReport(connected, App.Log.Tail(400), Diagnostics.TailOf(crashLog, 60));
+            var crashLog = Path.Combine(temp, Diagnostics.ClientCrashLogName);
+            var report = Diagnostics.BuildReport(facts, App.Log.Tail(400), Diagnostics.TailOf(crashLog, 60));
 
             var targetDirectory = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
             var zip = Path.Combine(Directory.Exists(targetDirectory) ? targetDirectory : App.AppDataDir,
@@ -261,7 +261,7 @@ public partial class MainWindow : Window
             var logs = await Task.Run(() => DebugReport.Write(
                 zip,
                 report,
-                [Path.Combine(temp, "LorveVo-debug.log"), crashLog, Path.Combine(temp, "LorveVo-macro.log"), App.Log.Path]));
+                [Path.Combine(temp, DebugReport.ClientDebugLogName), crashLog, Path.Combine(temp, DebugReport.ClientMacroLogName), App.Log.Path]));
             App.Log.Write($"Debug report saved: {Path.GetFileName(zip)} ({string.Join(", ", logs)})");
 
             WindowState = WindowState.Normal;
@@ -338,7 +338,7 @@ public partial class MainWindow : Window
         App.Log.Write(fault is null ? "No crash event from Windows" : "Windows crash event: " + WindowsProbe.Describe(fault));
         App.Log.Write("DEP for the whole PC: " + WindowsProbe.DepPolicy());
 
-        foreach (var line in Diagnostics.TailOf(Path.Combine(Path.GetTempPath(), "LorveVo-crash.log"), 5))
+        foreach (var line in Diagnostics.TailOf(Path.Combine(Path.GetTempPath(), Diagnostics.ClientCrashLogName), 5))
         {
             App.Log.Write("Client DLL log: " + line);
         }
