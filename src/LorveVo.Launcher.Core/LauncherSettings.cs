@@ -1,6 +1,5 @@
 namespace LorveVo.Launcher.Core;
 
-using System.Collections;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -28,7 +27,7 @@ public sealed record LauncherSettings : IEquatable<LauncherSettings>
 
     /// <summary>Settings for a first start: the UI language when it's offered, else English, and the first channel.</summary>
     public static LauncherSettings Defaults(String clientDir, String uiLanguage) =>
-        new(clientDir, ((IList)Languages).Contains(uiLanguage) ? uiLanguage : "en", Channels[0]);
+        new(clientDir, Languages.Contains(uiLanguage) ? uiLanguage : "en", Channels[0]);
 
     /// <summary>
     ///     Where the game goes by default - a Client folder in the app data when a client is
@@ -52,8 +51,8 @@ public sealed record LauncherSettings : IEquatable<LauncherSettings>
                 ? defaults
                 : new(
                     String.IsNullOrWhiteSpace(stored.ClientDir) ? defaults.ClientDir : stored.ClientDir,
-                    ((IList)Languages).Contains(stored.Language) ? stored.Language : defaults.Language,
-                    ((IList)Channels).Contains(stored.Channel) ? stored.Channel : defaults.Channel);
+                    Languages.Contains(stored.Language) ? stored.Language : defaults.Language,
+                    Channels.Contains(stored.Channel) ? stored.Channel : defaults.Channel);
         } catch (Exception ex) when(ex is IOException or JsonException or UnauthorizedAccessException) { }
 
         return defaults;

@@ -37,7 +37,7 @@ public sealed class Updater
         }
         catch (HttpRequestException e)
         {
-            throw new ManifestException($"The update server can't be reached.", e);
+            throw new ManifestException("The update server can't be reached.", e);
         }
 
         var manifest = ManifestVerifier.Verify(json, _options.PublicKey)
